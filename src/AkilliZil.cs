@@ -45,6 +45,10 @@ namespace Jalronix.AkilliZil
             }
         }
     }
+}
+
+namespace Jalronix.AkilliZil.MediaPlayer
+{
 
     [DataContract]
     public sealed class BellEvent
@@ -461,6 +465,10 @@ namespace Jalronix.AkilliZil
             return path;
         }
     }
+}
+
+namespace Jalronix.AkilliZil
+{
 
     internal sealed class LessonPlanDialog : Form
     {

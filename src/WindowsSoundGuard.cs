@@ -1,7 +1,7 @@
 using System;
 using Microsoft.Win32;
 
-namespace Jalronix.AkilliZil
+namespace Jalronix.AkilliZil.MediaPlayer
 {
     /// <summary>
     /// Silences the current user's Windows event sounds and can restore them later. The original
