@@ -190,6 +190,7 @@ namespace Jalronix.AkilliZil
                 Execute("play " + Alias);
             }
             IsPlaying = true;
+            AppLog.Write("Çalıyor: " + path + (maxSeconds > 0 ? " (" + maxSeconds + " sn)" : " (tamamı)"));
         }
 
         /// <summary>
