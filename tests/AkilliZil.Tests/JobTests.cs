@@ -196,7 +196,7 @@ namespace Jalronix.AkilliZil.Tests
         [Fact]
         public void ScheduledBell_PlaysOnceAtItsMinuteAndTheStatusComesBack()
         {
-            while (DateTime.Now.Second > 55) System.Threading.Thread.Sleep(200);
+            while (DateTime.Now.Second > 45) System.Threading.Thread.Sleep(200);
             DateTime now = DateTime.Now;
             BellEvent bell = new BellEvent { Day = (int)now.DayOfWeek, Time = now.ToString("HH:mm"), Name = "Giriş", MediaPath = Ui.Wav("giris.wav", 1200) };
             BellEvent later = new BellEvent { Day = bell.Day, Time = "23:59", Name = "Son" };

@@ -69,7 +69,7 @@ namespace Jalronix.AkilliZil.Tests
         [Fact]
         public void Scheduler_SkipsDisabledOtherDayAndSuspendedBellsAndRingsOnceAMinute()
         {
-            while (DateTime.Now.Second > 52) System.Threading.Thread.Sleep(200);
+            while (DateTime.Now.Second > 45) System.Threading.Thread.Sleep(200);
             DateTime now = DateTime.Now;
             int today = (int)now.DayOfWeek;
             string media = Ui.Wav("zil.wav", 5000);
