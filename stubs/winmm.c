@@ -128,7 +128,7 @@ static int run(const char *command, char *answer, size_t size)
     if (!strcmp(verb, "getlasterror")) { snprintf(answer, size, "%s", last_error); return 0; }
     if (!strcmp(verb, "open")) {
         rest = next_word(rest, path, sizeof path);
-        while (*(rest = next_word(rest, word, sizeof word), word))
+        for (rest = next_word(rest, word, sizeof word); word[0]; rest = next_word(rest, word, sizeof word))
             if (!strcmp(word, "alias")) { next_word(rest, alias, sizeof alias); break; }
         if (!alias[0]) return fail(1, "The command needs an alias.");
         if (find(alias)) return fail(2, "The alias is already open.");
@@ -157,7 +157,7 @@ static int run(const char *command, char *answer, size_t size)
     }
     if (!strcmp(verb, "play")) {
         d->end_ms = d->length_ms;
-        while (*(rest = next_word(rest, word, sizeof word), word)) {
+        for (rest = next_word(rest, word, sizeof word); word[0]; rest = next_word(rest, word, sizeof word)) {
             if (!strcmp(word, "to")) {
                 rest = next_word(rest, word, sizeof word);
                 long to = atol(word);
