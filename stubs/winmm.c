@@ -17,12 +17,10 @@
 
 struct device {
     char alias[128];
-    char path[TEXT_SIZE];
     long length_ms;   /* -1 when the length cannot be read */
     long end_ms;      /* position where playback ends, -1 for none */
     double started;   /* seconds, monotonic */
     int playing;
-    int volume;
 };
 
 static struct device devices[MAX_ALIASES];
@@ -138,9 +136,7 @@ static int run(const char *command, char *answer, size_t size)
         if (d == devices + MAX_ALIASES) { fclose(file); return fail(4, "Too many open devices."); }
         memset(d, 0, sizeof *d);
         snprintf(d->alias, sizeof d->alias, "%s", alias);
-        snprintf(d->path, sizeof d->path, "%s", path);
         d->length_ms = wav_length_ms(file);
-        d->volume = 100;
         fclose(file);
         return 0;
     }
@@ -148,12 +144,8 @@ static int run(const char *command, char *answer, size_t size)
     rest = next_word(rest, alias, sizeof alias);
     if (!(d = find(alias))) return fail(5, "The alias is not open.");
     if (!strcmp(verb, "setaudio")) {
-        rest = next_word(rest, word, sizeof word);
-        if (strcmp(word, "volume")) return fail(6, "Unknown setaudio item.");
-        rest = next_word(rest, word, sizeof word);
-        if (!strcmp(word, "to")) rest = next_word(rest, word, sizeof word);
-        d->volume = atoi(word);
-        return 0;
+        next_word(rest, word, sizeof word);
+        return strcmp(word, "volume") ? fail(6, "Unknown setaudio item.") : 0;
     }
     if (!strcmp(verb, "play")) {
         d->end_ms = d->length_ms;
@@ -169,7 +161,7 @@ static int run(const char *command, char *answer, size_t size)
         return 0;
     }
     if (!strcmp(verb, "status")) {
-        rest = next_word(rest, word, sizeof word);
+        next_word(rest, word, sizeof word);
         if (strcmp(word, "mode")) return fail(7, "Unknown status item.");
         snprintf(answer, size, "%s", is_playing(d) ? "playing" : "stopped");
         return 0;
