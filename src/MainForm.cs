@@ -433,7 +433,7 @@ namespace Jalronix.AkilliZil
             general.Controls.Add(new Label { Text = "Zil ses düzeyi", Left = 24, Top = 62, Width = 130, ForeColor = Navy });
             volumeBar = new TrackBar { Left = 155, Top = 50, Width = 330, Minimum = 0, Maximum = 100, TickFrequency = 10 };
             // Every step of the slider triggers a full settings save.
-            volumeBar.ValueChanged += delegate { settings.MasterVolume = volumeBar.Value; Save(); };
+            volumeBar.ValueChanged += delegate { settings.MasterVolume = volumeBar.Value; Save(); Controls.Find("volumeCard", true)[0].Text = "%" + volumeBar.Value; };
             general.Controls.Add(volumeBar);
             startWithWindowsCheck = new CheckBox { Text = "Windows açıldığında otomatik başlat", Left = 24, Top = 113, Width = 310, AutoSize = false };
             // The Run key entry is updated on every change, so unchecking the box removes it at

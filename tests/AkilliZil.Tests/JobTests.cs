@@ -331,6 +331,7 @@ namespace Jalronix.AkilliZil.Tests
             {
                 Ui.Page(form, "Ayarlar ve Yedek");
                 Ui.Field<TrackBar>(form, "volumeBar").Value = 40;
+                Assert.Equal("%40", form.Controls.Find("volumeCard", true).Single().Text);
                 Ui.Field<CheckBox>(form, "trayCheck").Checked = false;
                 Ui.Field<CheckBox>(form, "confirmEmergencyCheck").Checked = false;
                 Ui.Field<CheckBox>(form, "startWithWindowsCheck").Checked = true;
