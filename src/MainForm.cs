@@ -79,9 +79,9 @@ namespace Jalronix.AkilliZil
             menu.Items.Add("Tüm Sesleri Durdur", null, delegate { SuspendAll(); });
             menu.Items.Add("Zil Sistemini Aktif Et", null, delegate { ResumeAll(); });
             menu.Items.Add(new ToolStripSeparator());
-            // Clearing MinimizeToTray before Close keeps OnFormClosing from cancelling this close
-            // and hiding the window again.
-            menu.Items.Add("Çıkış", null, delegate { settings.MinimizeToTray = false; Close(); });
+            // Application.Exit closes with ApplicationExitCall, which OnFormClosing does not turn
+            // into a hide.
+            menu.Items.Add("Çıkış", null, delegate { Application.Exit(); });
             trayIcon.ContextMenuStrip = menu;
         }
 

@@ -404,6 +404,7 @@ namespace Jalronix.AkilliZil.Tests
                 Ui.TrayItem(form, "Çıkış").PerformClick();
                 Assert.True(form.IsDisposed);
                 Assert.True(File.Exists(SettingsStore.SettingsPath));
+                Assert.True(SettingsStore.Load().MinimizeToTray);
             });
         }
 
