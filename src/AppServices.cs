@@ -61,7 +61,7 @@ namespace Jalronix.AkilliZil
 
         /// <summary>
         /// On first run a default file is written. A corrupt file falls back to the last backup,
-        /// and if there is none, to defaults.
+        /// and if there is none or it is corrupt too, to defaults.
         /// </summary>
         public static AppSettings Load()
         {
@@ -92,8 +92,17 @@ namespace Jalronix.AkilliZil
                 AppLog.Write("Ayar dosyası okunamadı: " + ex);
                 if (File.Exists(BackupPath))
                 {
-                    using (var stream = File.OpenRead(BackupPath))
-                        return (AppSettings)new DataContractJsonSerializer(typeof(AppSettings)).ReadObject(stream);
+                    try
+                    {
+                        using (var stream = File.OpenRead(BackupPath))
+                        {
+                            var backup = (AppSettings)new DataContractJsonSerializer(typeof(AppSettings)).ReadObject(stream);
+                            backup.Events = backup.Events ?? new List<BellEvent>();
+                            backup.MasterVolume = Math.Max(0, Math.Min(100, backup.MasterVolume));
+                            return backup;
+                        }
+                    }
+                    catch { }
                 }
                 return new AppSettings();
             }
@@ -177,7 +186,8 @@ namespace Jalronix.AkilliZil
             // Quotes inside the path are doubled so the quoted file name survives MCI command
             // parsing.
             Execute("open \"" + path.Replace("\"", "\"\"") + "\" type mpegvideo alias " + Alias);
-            Execute("setaudio " + Alias + " volume to " + Math.Max(0, Math.Min(100, volumePercent)).ToString());
+            // The device's volume runs from 0 to 1000, so the percentage is scaled by 10.
+            Execute("setaudio " + Alias + " volume to " + (Math.Max(0, Math.Min(100, volumePercent)) * 10).ToString());
 
             if (maxSeconds > 0)
             {
@@ -330,13 +340,16 @@ namespace Jalronix.AkilliZil
             var data = new MemoryStream();
             using (var writer = new BinaryWriter(data))
             {
+                double phase = 0;
                 for (int i = 0; i < samples; i++)
                 {
                     double t = (double)i / rate;
-                    // Pitch sweeps between 400 and 1160 Hz, 2.8 times per second.
+                    // Pitch sweeps between 400 and 1160 Hz, 2.8 times per second. The phase adds
+                    // up each sample's frequency, so the pitch stays within that range.
                     double freq = 780 + 380 * Math.Sin(2 * Math.PI * 2.8 * t);
+                    phase += 2 * Math.PI * freq / rate;
                     double envelope = 0.64 + 0.12 * Math.Sin(2 * Math.PI * 5.6 * t);
-                    double wave = Math.Sin(2 * Math.PI * freq * t) + 0.22 * Math.Sin(2 * Math.PI * freq * 2 * t);
+                    double wave = Math.Sin(phase) + 0.22 * Math.Sin(2 * phase);
                     // The fundamental plus a 0.22 harmonic can peak at 1.22, so dividing keeps the
                     // wave within ±1. The scale of 30000 then stays below the short limit of
                     // 32767.

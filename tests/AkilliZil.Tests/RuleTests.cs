@@ -30,7 +30,7 @@ namespace Jalronix.AkilliZil.Tests
         }
 
         [Fact]
-        public void SettingsStore_SaveKeepsThePreviousFileAsBackupAndACorruptFileWithoutOneGivesDefaults()
+        public void SettingsStore_SaveKeepsThePreviousFileAsBackupAndACorruptFileWithoutAReadableOneGivesDefaults()
         {
             EmptySettingsFolder();
             AppSettings first = SettingsStore.Load();
@@ -46,8 +46,15 @@ namespace Jalronix.AkilliZil.Tests
             Assert.Equal(100, partial.MasterVolume);
             Assert.NotNull(partial.Events);
 
-            File.Delete(SettingsStore.BackupPath);
+            File.WriteAllText(SettingsStore.BackupPath, "{\"MasterVolume\":150}");
             File.WriteAllText(SettingsStore.SettingsPath, "bozuk");
+            AppSettings fromBackup = SettingsStore.Load();
+            Assert.Equal(100, fromBackup.MasterVolume);
+            Assert.NotNull(fromBackup.Events);
+
+            File.WriteAllText(SettingsStore.BackupPath, "bozuk");
+            Assert.Equal(95, SettingsStore.Load().MasterVolume);
+            File.Delete(SettingsStore.BackupPath);
             Assert.Equal(95, SettingsStore.Load().MasterVolume);
         }
 
@@ -121,7 +128,7 @@ namespace Jalronix.AkilliZil.Tests
         }
 
         [Fact]
-        public void BuiltInSiren_WritesAWavHeaderThatFitsItsData()
+        public void BuiltInSiren_WritesAWavHeaderThatFitsItsDataAndASweepWithinItsPitch()
         {
             EmptySettingsFolder();
             SettingsStore.Load();
@@ -136,6 +143,12 @@ namespace Jalronix.AkilliZil.Tests
             Assert.Equal("data", Encoding.ASCII.GetString(wav, 36, 4));
             Assert.Equal(22050 * 5 * 2, int32(40));
             Assert.Equal(wav.Length - 44, int32(40));
+            // Sign changes in each 50 ms give the pitch, which stays within its 400-1160 Hz sweep.
+            for (int start = 44; start + 2205 <= wav.Length; start += 2204)
+            {
+                int changes = Enumerable.Range(1, 1101).Count(n => int16(start + 2 * n) < 0 != int16(start + 2 * n - 2) < 0);
+                Assert.InRange(changes * 10, 380, 1180);
+            }
         }
     }
 }
